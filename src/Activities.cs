@@ -1,0 +1,21 @@
+namespace IdleOnDuty;
+
+/// <summary>The functions a session asks of the desktop host.</summary>
+public interface IActivityOutput
+{
+    ActivityResult Execute(string action);
+    void Advance();
+    void Cancel();
+
+    /// <summary>Optional: keep the workstation awake while the routine runs.</summary>
+    public void KeepAwake()
+    {
+    }
+
+    /// <summary>Optional: receive the session configuration.</summary>
+    public void Configure(Configuration config)
+    {
+    }
+}
+
+public sealed record ActivityResult(bool Sent, string Message);

@@ -1,0 +1,7 @@
+namespace IdleOnDuty;
+
+public interface ISessionAccessPolicy
+{
+    void DemandStart();
+    void DemandContinue() => DemandStart();
+}
