@@ -7,15 +7,11 @@ public interface IActivityOutput
     void Advance();
     void Cancel();
 
-    /// <summary>Optional: keep the workstation awake while the routine runs.</summary>
-    public void KeepAwake()
-    {
-    }
+    /// <summary>Keep the workstation awake while the routine runs.</summary>
+    public void KeepAwake();
 
-    /// <summary>Optional: receive the session configuration.</summary>
-    public void Configure(Configuration config)
-    {
-    }
+    /// <summary>Receive the session configuration.</summary>
+    public void Configure(Configuration config);
 }
 
 public sealed record ActivityResult(bool Sent, string Message);

@@ -3,5 +3,5 @@ namespace IdleOnDuty;
 public interface ISessionAccessPolicy
 {
     void DemandStart();
-    void DemandContinue() => DemandStart();
+    void DemandContinue();
 }

@@ -180,4 +180,27 @@ sealed partial class AppIconStore(string directory, Func<Icon> defaultIcon) {
         return icon.ToBitmap();
     }
 
+    static Icon Decode(byte[] bytes, string extension) {
+        using var stream = new MemoryStream(bytes);
+        using var decoded = extension == ".png" ? DecodePng(bytes, stream) : DecodeIco(bytes, stream);
+        using var bitmap = new Bitmap(decoded, 64, 64);
+        using var ico = new MemoryStream();
+        using (var writer = new BinaryWriter(ico)) {
+            // One 64x64 32-bit entry at offset 22: a 40-byte bitmap header whose height counts the
+            // image and mask rows, the BGRA rows bottom-up, then a clear 1-bit mask of 8 bytes a row.
+            const int imageBytes = 40 + 64 * 64 * 4 + 64 * 8;
+            writer.Write((short)0); writer.Write((short)1); writer.Write((short)1);
+            writer.Write((byte)64); writer.Write((byte)64); writer.Write((short)0); writer.Write((short)1); writer.Write((short)32);
+            writer.Write(imageBytes); writer.Write(22);
+            writer.Write(40); writer.Write(64); writer.Write(128); writer.Write((short)1); writer.Write((short)32);
+            writer.Write(0); writer.Write(imageBytes - 40); writer.Write(0); writer.Write(0); writer.Write(0); writer.Write(0);
+            for (var y = 63; y >= 0; y--)
+                for (var x = 0; x < 64; x++) {
+                    var pixel = bitmap.GetPixel(x, y);
+                    writer.Write([pixel.B, pixel.G, pixel.R, pixel.A]);
+                }
+            writer.Write(new byte[64 * 8]);
+        }
+        return new Icon(new MemoryStream(ico.ToArray()));
+    }
 }
