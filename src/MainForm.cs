@@ -90,6 +90,7 @@ internal sealed class MainForm : Form
             session.Configure(workspace.Config, workspace.Preferences);
         }
         catch (InvalidOperationException exception) { HandleFailure(exception.Message); }
+        if (IsDisposed) return;
         startup.UpdateProgress(new(2, "Opening your workspace", "Your settings are loaded."));
         Controls.Remove(startup);
         startup.Dispose();
@@ -244,7 +245,7 @@ internal sealed class MainForm : Form
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
-        if (!exiting && e.CloseReason == CloseReason.UserClosing && workspace.Preferences.CloseToTray)
+        if (!exiting && e.CloseReason == CloseReason.UserClosing && workspace.Preferences.CloseToTray && tray.Visible)
         {
             e.Cancel = true;
             Hide();
@@ -270,10 +271,12 @@ internal sealed class MainForm : Form
 
     static Label Caption(string text) => new() { Text = text, AutoSize = true, MaximumSize = new Size(420, 0), Margin = new Padding(3, 7, 3, 3) };
 
+    static readonly Font HeadingFont = new(DefaultFont, FontStyle.Bold);
+
     static Label Heading(string text)
     {
         var label = Caption(text);
-        label.Font = new Font(label.Font, FontStyle.Bold);
+        label.Font = HeadingFont;
         label.Margin = new Padding(3, 14, 3, 3);
         return label;
     }
