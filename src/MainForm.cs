@@ -41,7 +41,7 @@ internal sealed class MainForm : Form
 
         Text = AppName;
         ClientSize = new Size(920, 640);
-        Icon = tray.Icon = iconStore.LoadSelected();
+        ApplyIcon();
         tray.DoubleClick += (_, _) => ShowWindow();
         tray.ContextMenuStrip = new ContextMenuStrip();
         tray.ContextMenuStrip.Items.Add("Show", null, (_, _) => ShowWindow());

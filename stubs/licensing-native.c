@@ -47,7 +47,7 @@ static const char *member(const char *from, const char *to, const char *name) {
     return NULL;
 }
 
-/* The object that member "name" holds, as [*from, *to); 0 when it is not an object. */
+/* The object that member "name" holds, as [*start, *end); 0 when it is not an object. */
 static int object(const char *from, const char *to, const char *name, const char **start, const char **end) {
     const char *value = member(from, to, name);
     if (!value || *value != '{') return 0;
