@@ -10,7 +10,7 @@ sealed record AppIconPreferences(string Selected, CustomAppIcon[] CustomIcons);
 sealed record AppIconChoice(string Id, string Name, string Preview);
 sealed record AppIconSettings(string Selected, AppIconChoice[] Choices);
 
-sealed partial class AppIconStore(string directory, Func<Icon> defaultIcon) {
+sealed class AppIconStore(string directory, Func<Icon> defaultIcon) {
     static readonly Dictionary<string, string> BuiltIns = new() {
         ["default"] = "Default", ["chrome"] = "Google Chrome", ["firefox"] = "Mozilla Firefox"
     };
