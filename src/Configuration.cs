@@ -29,7 +29,7 @@ public sealed record Configuration
             || Minutes is > 5999 or < 1
             || !KeyboardKeys.TryGet(KeyboardKey, out _)
             || Actions == null || Intervals == null
-            || Actions.Count != 5 || Intervals.Count != 5
+            || Actions.Count != ActionIds.Length || Intervals.Count != ActionIds.Length
             || ActionIds.Any(id => !Actions.ContainsKey(id)
                 || !Intervals.TryGetValue(id, out var seconds)
                 || seconds < 5 || seconds > 300))
@@ -65,8 +65,8 @@ public sealed record Preferences
         }
 
         var assigned = new[] { "session", "stop", "visibility" };
-        if (Hotkeys == null || Hotkeys.Count != 3 || assigned.Any(id => !Hotkeys.TryGetValue(id, out var hotkey) || !HotkeyManager.IsValid(hotkey))
-            || assigned.Select(id => Hotkeys[id]).Distinct().Count() != 3)
+        if (Hotkeys == null || Hotkeys.Count != assigned.Length || assigned.Any(id => !Hotkeys.TryGetValue(id, out var hotkey) || !HotkeyManager.IsValid(hotkey))
+            || assigned.Select(id => Hotkeys[id]).Distinct().Count() != assigned.Length)
         {
             throw new InvalidOperationException("Invalid shortcut or reminder settings.");
         }
