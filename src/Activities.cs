@@ -8,10 +8,10 @@ public interface IActivityOutput
     void Cancel();
 
     /// <summary>Keep the workstation awake while the routine runs.</summary>
-    public void KeepAwake();
+    void KeepAwake();
 
     /// <summary>Receive the session configuration.</summary>
-    public void Configure(Configuration config);
+    void Configure(Configuration config);
 }
 
 public sealed record ActivityResult(bool Sent, string Message);

@@ -41,7 +41,7 @@ public sealed class WorkspaceStore(string directory)
             workspace.Validate();
             return workspace;
         }
-        catch (Exception exception) when (exception is IOException or System.Text.Json.JsonException or InvalidOperationException or UnauthorizedAccessException) { return new(); }
+        catch (Exception exception) when (exception is IOException or JsonException or InvalidOperationException or UnauthorizedAccessException) { return new(); }
     }
 
     public void Save(Workspace workspace)
